@@ -1,0 +1,14 @@
+using BepInEx.Configuration;
+using HarmonyLib;
+
+namespace ShorterLoading;
+
+// Mirror of BepInEx's ConfigurationManagerAttributes, member names the configuration manager reads
+// by name.
+internal sealed class ConfigurationManagerAttributes
+{
+  /// <summary>
+  /// Nullable, so an unset value stays distinct from false.
+  /// </summary>
+  public bool? ReadOnly;
+}
