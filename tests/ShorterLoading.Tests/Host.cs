@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using ShorterLoading;
+using UnityEngine;
+using Xunit;
+
+// Patches and settings are global: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ShorterLoading.Tests;
+
+// Loads the plug-ins once through the Chainloader, as BepInEx does, with SteadyFrame's stand-in
+// installed but switched off; then drives the stand-in game.
+internal static class Host
+{
+  private static readonly List<string> Lines = new();
+  private static bool _loaded;
+
+  internal const float Frame = 1f / 30f;
+
+  internal static void Load()
+  {
+    if (_loaded) return;
+    _loaded = true;
+    if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
+    Directory.CreateDirectory(Paths.ConfigPath);
+    File.WriteAllText(Path.Combine(Paths.ConfigPath, "ru.ivest.steadyframe.cfg"), "[1 - General]\nEnabled = false\n");
+    ManualLogSource.AnyLogEvent += (_, e) => { lock (Lines) Lines.Add(e.Data?.ToString()); };
+    Chainloader.Start(typeof(global::SteadyFrame.SteadyFramePlugin).Assembly, typeof(ShorterLoadingPlugin).Assembly);
+  }
+
+  internal static Settings Cfg => ShorterLoadingPlugin.Cfg;
+
+  // Log lines since the mark.
+  internal static int Mark() { lock (Lines) return Lines.Count; }
+  internal static List<string> Since(int mark) { lock (Lines) return Lines.Skip(mark).ToList(); }
+
+  // Runs frames until done says yes; false when the seconds ran out first. The short real pause
+  // lets the terrain thread keep up with the simulated clock.
+  internal static bool RunUntil(Func<bool> done, float seconds)
+  {
+    for (var end = Time.time + seconds; Time.time < end;)
+    {
+      Loop.Frame(Frame);
+      System.Threading.Thread.Sleep(1);
+      if (done()) return true;
+    }
+    return false;
+  }
+
+  internal static void Run(float seconds) => RunUntil(() => false, seconds);
+
+  // Changes a setting for the length of the test.
+  internal static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
+  {
+    var old = entry.Value;
+    entry.Value = value;
+    return new Undo(() => entry.Value = old);
+  }
+
+  private sealed class Undo(Action undo) : IDisposable
+  {
+    public void Dispose() => undo();
+  }
+}
