@@ -55,6 +55,24 @@ internal static class Host
 
   internal static void Run(float seconds) => RunUntil(() => false, seconds);
 
+  // The game from its start to the menu, faded in.
+  internal static void Menu()
+  {
+    Scenes.Start();
+    Assert.True(RunUntil(() => FejdStartup.instance.MenuShown, 20f));
+  }
+
+  // Start pressed on a new world; returns once the world has loaded.
+  internal static World EnterWorld(PlayerProfile profile = null, bool server = true, string seed = "TestSeed")
+  {
+    Menu();
+    var world = new World("Test", seed);
+    FejdStartup.instance.OnStartGame(world, profile ?? new PlayerProfile(), server);
+    Assert.True(RunUntil(() => Game.instance != null, 5f));
+    Loop.Frame(Frame);
+    return world;
+  }
+
   // Changes a setting for the length of the test.
   internal static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
   {
