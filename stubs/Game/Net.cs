@@ -270,12 +270,13 @@ public class ZNetScene : MonoBehaviour
         instance = null;
     }
 
-    // Every 1/30 s, creates the objects around the reference position, nearest first.
+    // Every 1/30 s once all zones around the reference position exist, creates the objects around
+    // it, nearest first.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         m_createDestroyTimer += Time.deltaTime;
-        if (m_createDestroyTimer < 1f / 30f)
+        if (m_createDestroyTimer < 1f / 30f || !ZoneSystem.instance.IsActiveAreaLoaded())
             return;
         m_createDestroyTimer = 0f;
         var refPos = ZNet.instance.GetReferencePosition();
