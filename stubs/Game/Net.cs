@@ -62,7 +62,9 @@ public class ZNet : MonoBehaviour
     private void Update()
     {
         float dt = Time.deltaTime;
-        m_netTime += dt;
+        // During a night skip the time moves at the skip's speed alone.
+        if (EnvMan.instance == null || !EnvMan.instance.IsTimeSkipping())
+            m_netTime += dt;
         if (Player.m_localPlayer != null)
             m_referencePosition = Player.m_localPlayer.transform.position;
         m_periodicSendTimer += dt;
