@@ -19,15 +19,16 @@ namespace UnityEngine
     public class Object
     {
         // Every live object, in creation order; Update runs in this order.
-        internal static readonly List<Object> Live = new List<Object>();
+        internal static readonly LinkedList<Object> Live = new LinkedList<Object>();
 
+        private readonly LinkedListNode<Object> _node;
         private bool _destroyed;
         private string _name;
         internal bool KeepOnLoad;
 
         protected Object()
         {
-            Live.Add(this);
+            _node = Live.AddLast(this);
         }
 
         public virtual string name
@@ -67,7 +68,7 @@ namespace UnityEngine
                 component.gameObject?.Components.Remove(component);
             }
             obj._destroyed = true;
-            Live.Remove(obj);
+            Live.Remove(obj._node);
         }
 
         public static void DontDestroyOnLoad(Object obj)

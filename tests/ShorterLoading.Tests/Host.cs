@@ -73,6 +73,14 @@ internal static class Host
     return world;
   }
 
+  // A new world with the player spawned in it.
+  internal static Player Spawned(PlayerProfile profile = null)
+  {
+    EnterWorld(profile);
+    Assert.True(RunUntil(() => Player.m_localPlayer != null, 20f));
+    return Player.m_localPlayer;
+  }
+
   // Changes a setting for the length of the test.
   internal static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
   {

@@ -13,12 +13,11 @@ public class SleepTests
   private static Player Night()
   {
     Host.Load();
-    Host.EnterWorld();
-    Assert.True(Host.RunUntil(() => Player.m_localPlayer != null, 20f));
+    var player = Host.Spawned();
     Text.m_dreamTexts.m_texts.ForEach(t => t.m_chanceToDream = 0f);
     var env = EnvMan.instance;
     ZNet.instance.SetNetTime(System.Math.Floor(ZNet.instance.GetTimeSeconds() / env.m_dayLengthSec + 1) * env.m_dayLengthSec - 100);
-    return Player.m_localPlayer;
+    return player;
   }
 
   // Seconds from lying down to waking.
