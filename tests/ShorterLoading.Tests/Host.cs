@@ -89,7 +89,7 @@ internal static class Host
     return new Undo(() => entry.Value = old);
   }
 
-  private sealed class Undo(Action undo) : IDisposable
+  internal sealed class Undo(Action undo) : IDisposable
   {
     public void Dispose() => undo();
   }
