@@ -53,6 +53,19 @@ internal static class Host
     return false;
   }
 
+  // Waits in real time until the terrain thread has built everything queued.
+  internal static void Settle()
+  {
+    var queue = HarmonyLib.AccessTools.FieldRefAccess<HeightmapBuilder, List<HeightmapBuilder.HMBuildData>>("m_toBuild");
+    var watch = System.Diagnostics.Stopwatch.StartNew();
+    while (watch.ElapsedMilliseconds < 1000)
+    {
+      lock (queue(HeightmapBuilder.instance)) if (queue(HeightmapBuilder.instance).Count == 0) break;
+      System.Threading.Thread.Sleep(1);
+    }
+    System.Threading.Thread.Sleep(15);
+  }
+
   internal static void Run(float seconds) => RunUntil(() => false, seconds);
 
   // The game from its start to the menu, faded in.

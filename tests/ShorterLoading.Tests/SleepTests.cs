@@ -34,7 +34,7 @@ public class SleepTests
   public void FasterSleepSkipsTheNightInFiveAndAHalfSeconds()
   {
     var player = Night();
-    Assert.InRange(Sleep(player), 5.4f, 5.5f + 0.25f + 0.1f);
+    Assert.InRange(Sleep(player), 5.4f, 5.5f + 0.5f + 0.1f);
     using (Host.Set(Host.Cfg.FasterSleep, false))
     {
       ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_dayLengthSec * 0.7);

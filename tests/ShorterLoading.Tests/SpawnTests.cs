@@ -144,6 +144,7 @@ public class SpawnTests
     int most = 0, before = 0;
     Host.RunUntil(() =>
     {
+      Host.Settle();
       var now = ZoneSystem.instance.m_zones.Count;
       most = Math.Max(most, now - before);
       before = now;

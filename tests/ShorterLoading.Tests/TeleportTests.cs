@@ -141,6 +141,7 @@ public class TeleportTests
     int most = 0, before = ZoneSystem.instance.m_zones.Count;
     Assert.True(Host.RunUntil(() =>
     {
+      Host.Settle();
       var now = ZoneSystem.instance.m_zones.Count;
       most = Math.Max(most, now - before);
       before = now;
