@@ -111,7 +111,6 @@ public class SimulationDistance
 public enum GlobalKeys
 {
     NoPortals,
-    NoMap,
 }
 
 public static class Utils

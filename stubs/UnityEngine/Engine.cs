@@ -81,8 +81,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject != null).ToArray();
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
     }
 
     public class GameObject : Object
@@ -145,8 +143,6 @@ namespace UnityEngine
 
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Transform parent
         {
@@ -243,12 +239,6 @@ namespace UnityEngine
             Loop.Coroutines.Add(coroutine);
             coroutine.Step();
             return coroutine;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var coroutine in Loop.Coroutines.Where(c => c.Owner == this))
-                coroutine.Stop();
         }
 
         public void Invoke(string methodName, float time) =>
@@ -396,8 +386,6 @@ namespace UnityEngine.SceneManagement
     {
         private static readonly Dictionary<string, Action> Scenes = new Dictionary<string, Action>();
 
-        public static string ActiveScene { get; private set; }
-
         // Not Unity's API: the game stand-in says here what each of its scenes holds.
         public static void Register(string sceneName, Action build) => Scenes[sceneName] = build;
 
@@ -409,7 +397,6 @@ namespace UnityEngine.SceneManagement
                 if (!obj.KeepOnLoad && obj is GameObject)
                     Object.Destroy(obj);
             }
-            ActiveScene = sceneName;
             Scenes[sceneName]();
         }
     }

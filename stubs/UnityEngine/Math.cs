@@ -109,21 +109,16 @@ namespace UnityEngine
     {
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
     }
 
     public static class Random
     {
-        private static System.Random _random = new System.Random(1);
-
-        public static void InitState(int seed) => _random = new System.Random(seed);
+        private static readonly System.Random _random = new System.Random(1);
 
         // The upper bound is excluded, as Unity's int Range does.
         public static int Range(int min, int max) => max <= min ? min : _random.Next(min, max);
-
-        public static float Range(float min, float max) => min + (float)_random.NextDouble() * (max - min);
 
         public static float value => (float)_random.NextDouble();
     }

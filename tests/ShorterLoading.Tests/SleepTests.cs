@@ -7,7 +7,7 @@ namespace ShorterLoading.Tests;
 // Section 5 of the settings and the sleep timing.
 public class SleepTests
 {
-  private static SleepText Text => UnityEngine.Object.FindFirstObjectByType<SleepText>();
+  private static SleepText Text => UnityEngine.Object.FindObjectsByType<SleepText>(FindObjectsSortMode.None)[0];
 
   // A spawned player at night, with dreams switched off unless a test forces them.
   private static Player Night()
