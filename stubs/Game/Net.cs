@@ -253,6 +253,7 @@ public class ZNetScene : MonoBehaviour
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     private readonly List<ZDO> m_tempNear = new List<ZDO>();
+    private readonly List<ZDO> m_tempArea = new List<ZDO>();
     private float m_createDestroyTimer;
 
     private void Awake()
@@ -332,9 +333,9 @@ public class ZNetScene : MonoBehaviour
         var sector = ZoneSystem.GetZone(point);
         if (!ZoneSystem.instance.IsZoneLoaded(sector))
             return false;
-        var objects = new List<ZDO>();
-        ZDOMan.instance.FindSectorObjects(sector, new SimulationDistance(1, 0, false), objects);
-        foreach (var zdo in objects)
+        m_tempArea.Clear();
+        ZDOMan.instance.FindSectorObjects(sector, new SimulationDistance(1, 0, false), m_tempArea);
+        foreach (var zdo in m_tempArea)
         {
             if (GetPrefab(zdo.GetPrefab()) != null && FindInstance(zdo) == null)
                 return false;
