@@ -63,8 +63,10 @@ namespace ShorterLoading
                 return;
             if (SteadyFrame.Transitions)
             {
-                // Clearing the tracked player also stops the postfix for this teleport.
+                // Clearing the tracked player also stops the postfix for this teleport, and the
+                // trip is SteadyFrame's, so it is not counted as lifted by ShorterLoading.
                 _player = null;
+                Portal.Lifted = false;
                 return;
             }
             try

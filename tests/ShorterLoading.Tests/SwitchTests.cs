@@ -42,7 +42,13 @@ public class SwitchTests
   [Fact]
   public void SteadyFrameSwitchedOnTakesOverItsPartsAndBackWhenOff()
   {
-    Host.Load();
+    // A portal trip whose wait ShorterLoading ends, before SteadyFrame is switched on.
+    var player = TeleportTests.Ready();
+    using var timing = Host.Set(Host.Cfg.LogTiming, true);
+    var start = player.transform.position;
+    var portal = TeleportTests.Portal(player, new Vector3(3f, 0f, 0f), start + new Vector3(150f, 0f, 0f));
+    TeleportTests.Trip(player, () => portal.Teleport(player));
+    Host.Run(2f);
     var data = new HeightmapBuilder.HMBuildData(new Vector3(1, 0, 1), 64, 1f, false, null);
     TerrainCache.Add(data);
     Assert.NotNull(TerrainCache.Find(data.m_center, 64, 1f, false, null));
@@ -55,6 +61,9 @@ public class SwitchTests
       Assert.True(ReadOnly(Host.Cfg.PortalWaits));
       using (Host.Set(SteadyFrameSwitch("2 - Modules", "Grass"), false))
         Assert.Contains(Host.Since(mark), l => l.StartsWith("SteadyFrame's 'Grass' module changed"));
+      var back = TeleportTests.Portal(player, new Vector3(3f, 0f, 3f), start);
+      TeleportTests.Trip(player, () => back.Teleport(player));
+      Assert.DoesNotContain(Host.Since(mark), l => l.Contains("ShorterLoading ended the 8 s wait"));
     }
     Assert.Contains(Host.Since(mark), l => l.StartsWith("SteadyFrame switched off. ShorterLoading does loading hang fix"));
     Assert.False(ReadOnly(Host.Cfg.TerrainCache));

@@ -10,7 +10,7 @@ namespace ShorterLoading.Tests;
 public class TeleportTests
 {
   // A spawned player whose loading screen has faded out.
-  private static Player Ready(PlayerProfile profile = null)
+  internal static Player Ready(PlayerProfile profile = null)
   {
     Host.Load();
     var player = Host.Spawned(profile);
@@ -19,7 +19,7 @@ public class TeleportTests
   }
 
   // A portal beside the player connected to one at the exit point.
-  private static TeleportWorld Portal(Player player, Vector3 offset, Vector3 exitAt)
+  internal static TeleportWorld Portal(Player player, Vector3 offset, Vector3 exitAt)
   {
     var here = ZDOMan.instance.CreateNewZDO(player.transform.position + offset, "portal");
     var there = ZDOMan.instance.CreateNewZDO(exitAt, "portal");
@@ -32,7 +32,7 @@ public class TeleportTests
   private static Vector3 Exit(Vector3 portalAt) => portalAt + Vector3.forward;
 
   // Seconds from stepping in to arrival, and when the player was moved.
-  private static (float Arrived, float Moved) Trip(Player player, Action stepIn)
+  internal static (float Arrived, float Moved) Trip(Player player, Action stepIn)
   {
     var start = Time.time;
     var from = player.transform.position;
