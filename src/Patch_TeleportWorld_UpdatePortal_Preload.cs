@@ -131,11 +131,10 @@ namespace ShorterLoading
                         continue;
                     }
                     Vector3 center = ZoneSystem.GetZonePos(other);
-                    // Terrain already built is counted as ready; the request below is only made
-                    // for zones whose terrain is ready in the builder.
-                    if (!HeightmapBuilder.instance.IsTerrainReady(
-                        center, heightmap.m_width, heightmap.m_scale, heightmap.IsDistantLod, WorldGenerator.instance)) continue;
-                    if (measure) ready++;
+                    // Terrain already built is counted as ready; the request below is made for
+                    // every zone not loaded, so unbuilt terrain is queued and built terrain cached.
+                    if (HeightmapBuilder.instance.IsTerrainReady(
+                        center, heightmap.m_width, heightmap.m_scale, heightmap.IsDistantLod, WorldGenerator.instance) && measure) ready++;
                     if (terrain) _requestTerrain(HeightmapBuilder.instance, center,
                         heightmap.m_width, heightmap.m_scale, heightmap.IsDistantLod, WorldGenerator.instance);
                 }
