@@ -48,8 +48,10 @@ namespace ShorterLoading
                     return;
                 _player = player;
                 // If the ground height is not known yet, the prefix of UpdateTeleport tries again
-                // on each frame.
-                _aimed = Heightmap.GetHeight(Portal.Target(player), out _);
+                // on each frame; if it is, the target is set onto it as the prefix does.
+                _aimed = Heightmap.GetHeight(Portal.Target(player), out var height);
+                if (_aimed)
+                    Portal.Target(player).y = Mathf.Max(0, height);
             }
             catch (System.Exception ex)
             {

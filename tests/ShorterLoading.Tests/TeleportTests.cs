@@ -185,6 +185,14 @@ public class TeleportTests
     }
   }
 
+  // A point under water that far along the x axis from the player.
+  private static Vector3 Sea(Player player, float distance)
+  {
+    for (var x = player.transform.position.x + distance; ; x += 16f)
+      if (WorldGenerator.instance.GetHeight(x, player.transform.position.z) < -2f)
+        return new Vector3(x, 0f, player.transform.position.z);
+  }
+
   [Fact]
   public void MapTeleportLandsOnGroundThatLoadsDuringTheTrip()
   {
@@ -200,6 +208,13 @@ public class TeleportTests
       Trip(player, () => Minimap.instance.DebugTeleport(target));
       Assert.Equal(0f, player.transform.position.y);
     }
+    // Ground already known below 0: the target is set onto it, but not below 0.
+    var sea = Sea(player, 2000f);
+    Trip(player, () => Minimap.instance.DebugTeleport(sea));
+    Host.Run(2f);
+    Minimap.instance.DebugTeleport(sea);
+    Assert.True(Heightmap.GetHeight(sea, out var seabed) && seabed < 0f);
+    Assert.Equal(0f, ShorterLoading.Portal.Target(player).y);
   }
 
   private static bool Cached(Vector3 exit) =>
