@@ -102,8 +102,10 @@ namespace ShorterLoading
         internal static bool ModuleOn(string module)
         {
             bool on;
-            if (!_modules.TryGetValue(module, out on))
-                _modules[module] = on = Installed && Setting("2 - Modules", module);
+            // The terrain worker's pause reads this too, while the main thread may be filling it.
+            lock (_modules)
+                if (!_modules.TryGetValue(module, out on))
+                    _modules[module] = on = Installed && Setting("2 - Modules", module);
             return on;
         }
 
