@@ -11,7 +11,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Clr = System.Diagnostics.Stopwatch;
 
 namespace ShorterLoading
 {
@@ -222,16 +221,16 @@ namespace ShorterLoading
     /// </summary>
     static class Clock
     {
-        /// <summary>Milliseconds since a Clr timestamp.</summary>
+        /// <summary>Milliseconds since a Stopwatch timestamp.</summary>
         internal static double Ms(long start)
         {
-            return (Clr.GetTimestamp() - start) * 1000.0 / Clr.Frequency;
+            return (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency;
         }
 
-        /// <summary>Clr ticks in that many milliseconds.</summary>
+        /// <summary>Stopwatch ticks in that many milliseconds.</summary>
         internal static long Ticks(double ms)
         {
-            return (long)(ms * Clr.Frequency / 1000.0);
+            return (long)(ms * Stopwatch.Frequency / 1000.0);
         }
 
         internal static string Seconds(double seconds)
