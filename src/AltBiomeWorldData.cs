@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace ShorterLoading;
 

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using static ShorterLoading.Reflect;
 
 namespace ShorterLoading
 {

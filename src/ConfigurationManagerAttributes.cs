@@ -1,6 +1,3 @@
-using BepInEx.Configuration;
-using HarmonyLib;
-
 namespace ShorterLoading;
 
 // Mirror of BepInEx's ConfigurationManagerAttributes, member names the configuration manager reads

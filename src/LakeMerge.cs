@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using HarmonyLib;
-using UnityEngine;
-using Debug = UnityEngine.Debug;
 
 namespace ShorterLoading;
 

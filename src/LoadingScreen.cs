@@ -1,6 +1,3 @@
-using HarmonyLib;
-using UnityEngine;
-
 namespace ShorterLoading;
 
 // Whether the loading screen is up for this player's respawn or portal arrival.

@@ -35,9 +35,9 @@ namespace ShorterLoading
             try
             {
                 if (Before(ref currentNearObjects, ref maxCreatedPerFrame))
-                    __state = System.Diagnostics.Stopwatch.GetTimestamp();
+                    __state = Stopwatch.GetTimestamp();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any failure switches the whole patch off, so the game runs unchanged from then
                 // on instead of throwing on every frame.
@@ -53,13 +53,13 @@ namespace ShorterLoading
             {
                 After(currentNearObjects, maxCreatedPerFrame, created, Clock.Ms(__state));
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 StandDown(ex);
             }
         }
 
-        private static void StandDown(System.Exception ex)
+        private static void StandDown(Exception ex)
         {
             // Clears the backlog as well, so the every-frame patch stops forcing passes once this
             // patch stands down.
@@ -153,7 +153,7 @@ namespace ShorterLoading
             {
                 Apply(__instance);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ShorterLoadingPlugin.StandDown(typeof(Patch_ZNetScene_Update_EveryFrame), "Object rush every-frame passes", ex);
             }

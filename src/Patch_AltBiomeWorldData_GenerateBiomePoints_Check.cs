@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using HarmonyLib;
-using Object = UnityEngine.Object;
 
 namespace ShorterLoading;
 

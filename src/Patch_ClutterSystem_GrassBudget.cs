@@ -29,8 +29,8 @@ internal static class Patch_ClutterSystem_GrassBudget
   /// </summary>
   private static long _deadline;
 
-  private static readonly AccessTools.FieldRef<ClutterSystem, System.Collections.IDictionary> _patches =
-      Reflect.Try(() => AccessTools.FieldRefAccess<ClutterSystem, System.Collections.IDictionary>("m_patches"),
+  private static readonly AccessTools.FieldRef<ClutterSystem, IDictionary> _patches =
+      Reflect.Try(() => AccessTools.FieldRefAccess<ClutterSystem, IDictionary>("m_patches"),
         "ClutterSystem.m_patches", Missing);
 
   private static readonly Type _patchData = AccessTools.Inner(typeof(ClutterSystem), "PatchData");

@@ -1,9 +1,7 @@
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using System.Threading;
-using UnityEngine;
 
 namespace ShorterLoading
 {

@@ -1,4 +1,3 @@
-using BepInEx;
 using HarmonyLib;
 
 namespace ShorterLoading

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using System.Collections;
 
 namespace ShorterLoading
