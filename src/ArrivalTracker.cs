@@ -376,7 +376,7 @@ namespace ShorterLoading
             var left = 0;
             foreach (var z in near)
             {
-                if (!(z.Created))
+                if (!z.Created)
                 {
                     left++;
                 }
@@ -494,7 +494,7 @@ namespace ShorterLoading
                 ShorterLoadingPlugin.Log.LogInfo(
                     $"  Objects: {_objCreated} created from {Clock.Seconds(_objFirst)} on, in {_objTicks} ticks over {framespan} frames " +
                     $"and {span:0.00} s; {_objCapped} ticks hit the per-tick " +
-                    $"limit (up to {_objMaxLimit}); creating took {(_objMs / 1000.0):0.00} s, {_objMs / _objCreated:0.00} ms per object; longest frame " +
+                    $"limit (up to {_objMaxLimit}); creating took {_objMs / 1000.0:0.00} s, {_objMs / _objCreated:0.00} ms per object; longest frame " +
                     $"{_objLongestFrame * 1000f:0} ms");
             }
             // The spawn settings' modes.

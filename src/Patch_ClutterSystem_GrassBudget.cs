@@ -36,11 +36,11 @@ internal static class Patch_ClutterSystem_GrassBudget
   private static readonly Type _patchData = AccessTools.Inner(typeof(ClutterSystem), "PatchData");
 
   private static readonly AccessTools.FieldRef<object, bool> _reset = Reflect.Try(
-      () => (AccessTools.FieldRef<object, bool>)AccessTools.FieldRefAccess<bool>(_patchData, "m_reset"),
+      () => AccessTools.FieldRefAccess<bool>(_patchData, "m_reset"),
       "ClutterSystem.PatchData.m_reset", Missing);
 
   private static readonly AccessTools.FieldRef<object, float> _timer = Reflect.Try(
-      () => (AccessTools.FieldRef<object, float>)AccessTools.FieldRefAccess<float>(_patchData, "m_timer"),
+      () => AccessTools.FieldRefAccess<float>(_patchData, "m_timer"),
       "ClutterSystem.PatchData.m_timer", Missing);
 
   private static bool Prepare() =>

@@ -37,16 +37,16 @@ namespace ShorterLoading
         internal static int Zones;
         internal static int Ready;
 
-        private static readonly AccessTools.FieldRef<TeleportWorld, ZNetView> _nview = Reflect.Try<AccessTools.FieldRef<TeleportWorld, ZNetView>>(
+        private static readonly AccessTools.FieldRef<TeleportWorld, ZNetView> _nview = Reflect.Try(
             () => AccessTools.FieldRefAccess<TeleportWorld, ZNetView>("m_nview"), "TeleportWorld.m_nview", Missing);
 
-        private static readonly AccessTools.FieldRef<ZoneSystem, SimulationDistance> _simulation = Reflect.Try<AccessTools.FieldRef<ZoneSystem, SimulationDistance>>(
+        private static readonly AccessTools.FieldRef<ZoneSystem, SimulationDistance> _simulation = Reflect.Try(
             () => AccessTools.FieldRefAccess<ZoneSystem, SimulationDistance>("m_simulationDistance"), "ZoneSystem.m_simulationDistance", Missing);
 
         private delegate HeightmapBuilder.HMBuildData RequestTerrainFn(
             HeightmapBuilder builder, Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen);
 
-        private static readonly RequestTerrainFn _requestTerrain = Reflect.Try<RequestTerrainFn>(
+        private static readonly RequestTerrainFn _requestTerrain = Reflect.Try(
             () => AccessTools.MethodDelegate<RequestTerrainFn>(AccessTools.Method(typeof(HeightmapBuilder), "RequestTerrain")),
             "HeightmapBuilder.RequestTerrain", Missing);
 

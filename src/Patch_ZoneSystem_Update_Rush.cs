@@ -23,7 +23,7 @@ namespace ShorterLoading
         /// </summary>
         private static readonly Func<ZoneSystem, Vector3, bool> _createLocalZones = Reflect.Try(() =>
             AccessTools.MethodDelegate<Func<ZoneSystem, Vector3, bool>>(
-                AccessTools.Method(typeof(ZoneSystem), "CreateLocalZones", new[] { typeof(Vector3) }), null, true),
+                AccessTools.Method(typeof(ZoneSystem), "CreateLocalZones", new[] { typeof(Vector3) })),
             "ZoneSystem.CreateLocalZones", "zones are created at the game's pace");
 
         /// <summary>

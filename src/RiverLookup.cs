@@ -14,12 +14,12 @@ namespace ShorterLoading
         private delegate void GetWeightFn(WorldGenerator generator, WorldGenerator.RiverPoint[] points,
             float wx, float wy, out float weight, out float width);
 
-        private static readonly GetWeightFn _getWeight = Reflect.Try<GetWeightFn>(
+        private static readonly GetWeightFn _getWeight = Reflect.Try(
             () => AccessTools.MethodDelegate<GetWeightFn>(AccessTools.Method(typeof(WorldGenerator), "GetWeight")),
             "WorldGenerator.GetWeight", "worker threads share the game's river cache");
 
         private static readonly AccessTools.FieldRef<WorldGenerator, Dictionary<Vector2i, WorldGenerator.RiverPoint[]>> _points =
-            Reflect.Try<AccessTools.FieldRef<WorldGenerator, Dictionary<Vector2i, WorldGenerator.RiverPoint[]>>>(
+            Reflect.Try(
                 () => AccessTools.FieldRefAccess<WorldGenerator, Dictionary<Vector2i, WorldGenerator.RiverPoint[]>>("m_riverPoints"),
                 "WorldGenerator.m_riverPoints", "worker threads share the game's river cache");
 
@@ -73,7 +73,7 @@ namespace ShorterLoading
             Vector2i grid = __instance.GetRiverGrid(wx, wy);
             // A cache held across generators or grid cells would return another cell's points, so
             // either change forces a new lookup.
-            if (cache.Generator != __instance || !(grid == cache.Grid))
+            if (cache.Generator != __instance || grid != cache.Grid)
             {
                 // A missing cell leaves Cell null, and that miss is cached too; the weight and
                 // width then stay zero.

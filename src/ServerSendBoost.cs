@@ -21,8 +21,8 @@ namespace ShorterLoading
 
         private static readonly Type _zdoPeer = AccessTools.Inner(typeof(ZDOMan), "ZDOPeer");
         private static readonly AccessTools.FieldRef<object, ZNetPeer> _peer = _zdoPeer == null
-            ? null : Reflect.Try<AccessTools.FieldRef<object, ZNetPeer>>(
-                () => (AccessTools.FieldRef<object, ZNetPeer>)AccessTools.FieldRefAccess<ZNetPeer>(_zdoPeer, "m_peer"),
+            ? null : Reflect.Try(
+                () => AccessTools.FieldRefAccess<ZNetPeer>(_zdoPeer, "m_peer"),
                 "ZDOMan.ZDOPeer.m_peer", "objects are sent at the game's rate after a jump");
         private static readonly Dictionary<long, float> _boostUntil = new Dictionary<long, float>();
         private static readonly List<long> _expired = new List<long>();
@@ -114,7 +114,7 @@ namespace ShorterLoading
     [HarmonyPatch(typeof(ZNet), "RPC_ServerSyncedPlayerData")]
     internal static class Patch_ZNet_RPC_ServerSyncedPlayerData_Jump
     {
-        private static readonly Func<ZNet, ZRpc, ZNetPeer> _getPeer = Reflect.Try<Func<ZNet, ZRpc, ZNetPeer>>(
+        private static readonly Func<ZNet, ZRpc, ZNetPeer> _getPeer = Reflect.Try(
             () => AccessTools.MethodDelegate<Func<ZNet, ZRpc, ZNetPeer>>(AccessTools.Method(typeof(ZNet), "GetPeer", new[] { typeof(ZRpc) })),
             "ZNet.GetPeer", "objects are sent at the game's rate after a jump");
 

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
@@ -148,8 +149,7 @@ namespace ShorterLoading
         /// Kept as a separate method so the game types it uses are resolved inside its own body
         /// rather than in Postfix.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(
-            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Check(Game game)
         {
             if (!Sleep.Active || ZNet.instance == null || !ZNet.instance.IsServer())
@@ -157,7 +157,7 @@ namespace ShorterLoading
             Player me = Player.m_localPlayer;
             // With a local player, the check runs only while that player is in bed or asleep;
             // without one, it runs only on a dedicated server.
-            if ((me != null ? (me.InBed() || me.IsSleeping()) : ZNet.instance.IsDedicated()))
+            if (me != null ? (me.InBed() || me.IsSleeping()) : ZNet.instance.IsDedicated())
                 _updateSleeping(game);
         }
 
