@@ -14,15 +14,15 @@ internal static class LakeMerge
   {
     var n = input.Count;
     var items = new T[n];
-    // Live entries are indices0[restart..restart + alive1]; a merge removes one with the
+    // Live entries are order[first..first + alive]; a merge removes one with the
     // swap-with-last below.
-    var indices0 = new int[n];
-    // position[i]: where item i sits in indices0 (entries move around).
+    var order = new int[n];
+    // position[i]: where item i sits in order (entries move around).
     var position = new int[n];
     for (var i = 0; i < n; i++)
     {
       items[i] = input[i];
-      indices0[i] = i;
+      order[i] = i;
       position[i] = i;
     }
 
@@ -58,18 +58,18 @@ internal static class LakeMerge
       bucket.Add(i);
     }
 
-    var restart = 0;
-    var alive1 = n;
+    var first = 0;
+    var alive = n;
     var result = new List<T>();
-    while (alive1 > 0)
+    while (alive > 0)
     {
-      var present = indices0[restart];
-      var current = items[present];
+      var seed = order[first];
+      var current = items[seed];
       // Dropped so the seed is never its own candidate.
-      Unfile(present); // the seed drops out of the grid first
-      restart++;
-      alive1--;
-      while (alive1 > 0)
+      Unfile(seed); // the seed drops out of the grid first
+      first++;
+      alive--;
+      while (alive > 0)
       {
         var found = -1;
         // Sentinel; a candidate must be nearer than this, and range below it lets every in-range
@@ -85,14 +85,14 @@ internal static class LakeMerge
           {
             var item = items[candidate];
             if (same(item, current)) continue;
-            var distance2 = distance(current, item);
+            var candidateDistance = distance(current, item);
             // float distance and comparison
-            if (distance2 >= range) continue;
+            if (candidateDistance >= range) continue;
             // Earliest array position wins ties at the same distance.
-            if (distance2 < foundDistance || (distance2 == foundDistance && found >= 0 && position[candidate] < position[found]))
+            if (candidateDistance < foundDistance || (candidateDistance == foundDistance && found >= 0 && position[candidate] < position[found]))
             {
               found = candidate;
-              foundDistance = distance2;
+              foundDistance = candidateDistance;
             }
           }
         }
@@ -101,13 +101,13 @@ internal static class LakeMerge
         // The grown point is the midpoint, so further searches centre on it and can reach new
         // squares.
         current = midpoint(current, items[found]);
-        var placePrevious = position[found];
-        var last = indices0[restart + alive1 - 1];
+        var slot = position[found];
+        var last = order[first + alive - 1];
         // The last live entry fills the merged one's slot, so the live range stays packed.
-        indices0[placePrevious] = last;
-        position[last] = placePrevious;
+        order[slot] = last;
+        position[last] = slot;
         Unfile(found);
-        alive1--;
+        alive--;
       }
 
       result.Add(current);

@@ -33,33 +33,33 @@ namespace ShorterLoading
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            List<int> bodies = new List<int>();
+            List<int> loads = new List<int>();
             for (int i = 0; i < code.Count; i++)
             {
                 // Every load of the 10240 constant is taken as a budget; any count other than two
                 // leaves the method untouched.
-                if (code[i].LoadsConstant(GameBudget)) bodies.Add(i);
+                if (code[i].LoadsConstant(GameBudget)) loads.Add(i);
             }
 
-            if (bodies.Count != 2)
+            if (loads.Count != 2)
             {
                 ShorterLoadingPlugin.Log.LogWarning(string.Format(
                     "Server send boost: expected two {0}-byte budgets in ZDOMan.SendZDOs, found {1}; objects are sent at the game's rate",
-                    GameBudget, bodies.Count));
+                    GameBudget, loads.Count));
                 return code;
             }
             MethodInfo budget = AccessTools.Method(typeof(Patch_ZDOMan_SendZDOs_Boost), nameof(Budget));
             // From the end, so an insertion never moves an instruction still to be done.
-            for (int i = bodies.Count - 1; i >= 0; i--)
+            for (int i = loads.Count - 1; i >= 0; i--)
             {
-                int body = bodies[i];
+                int at = loads[i];
                 // The peer argument is loaded where the constant was, and labels move to it so
                 // jumps into that spot still pass the argument to Budget.
-                CodeInstruction start = new CodeInstruction(OpCodes.Ldarg_1).MoveLabelsFrom(code[body]);
+                CodeInstruction start = new CodeInstruction(OpCodes.Ldarg_1).MoveLabelsFrom(code[at]);
                 // Budget replaces the constant in place, taking the loaded argument and leaving an
                 // int on the stack as before.
-                code[body] = new CodeInstruction(OpCodes.Call, budget);
-                code.Insert(body, start);
+                code[at] = new CodeInstruction(OpCodes.Call, budget);
+                code.Insert(at, start);
             }
             return code;
         }

@@ -146,18 +146,18 @@ namespace ShorterLoading
         private static void Postfix(FejdStartup __instance)
         {
             var cfg = ShorterLoadingPlugin.Cfg;
-            var short_ = cfg.MenuFadeTime.Value;
+            var fadeTime = cfg.MenuFadeTime.Value;
             // The reschedule needs the game's pending Invoke; without it, or with a fade not
             // shorter, nothing is changed.
-            if (!cfg.Enabled.Value || short_ >= GameFade || !__instance.IsInvoking(Load))
+            if (!cfg.Enabled.Value || fadeTime >= GameFade || !__instance.IsInvoking(Load))
             {
                 return;
             }
             // Example: a 0.5 s fade runs the animation at 1.5 / 0.5 = 3 times speed, so it ends as
             // the scene load starts.
-            MenuAnimator.SpeedUp(__instance.m_menuAnimator, GameFade / short_);
+            MenuAnimator.SpeedUp(__instance.m_menuAnimator, GameFade / fadeTime);
             __instance.CancelInvoke(Load);
-            __instance.Invoke(Load, short_);
+            __instance.Invoke(Load, fadeTime);
         }
     }
 
