@@ -38,7 +38,7 @@ namespace ShorterLoading
             var player = Player.m_localPlayer;
             // Reads as arriving only for a distant teleport whose timer has passed 2 s, the point
             // at which the player has been moved on.
-            return Ready && player != null && player.IsTeleporting() && Distant(player) && Timer(player) > 2;
+            return Ready && player != null && player.IsTeleporting() && Distant(player) && Timer(player) > PortalRules.FadeGate;
         }
     }
 
@@ -128,7 +128,7 @@ namespace ShorterLoading
             {
                 // 2 s is where the game moves the player on, so a timer set to 2 moves the player
                 // at once.
-                timer = 2f;
+                timer = PortalRules.FadeGate;
                 return;
             }
 
@@ -136,13 +136,13 @@ namespace ShorterLoading
             var distant = Portal.Distant(player);
             // The early end applies only while the timer is between 2 and 8 s, after the move and
             // before the game ends the wait itself.
-            if (!distant || timer <= 2 || timer >= 8)
+            if (!distant || timer <= PortalRules.FadeGate || timer >= PortalRules.DistantGate)
                 return;
             if (PortalRules.EndWaitNow(distant, timer, ZNetScene.instance.IsAreaReady(target), ObjectsSettled(target, cfg)))
             {
                 // 8 s ends the wait in the game's own way, so the arrival still runs through its
                 // normal path.
-                timer = 8f;
+                timer = PortalRules.DistantGate;
                 Portal.Lifted = true;
             }
         }
@@ -178,7 +178,7 @@ namespace ShorterLoading
             // Once per teleport, on a client, after the timer has passed 2 s.
             var cfg = ShorterLoadingPlugin.Cfg;
             var net = ZNet.instance;
-            if (_sent || !player.IsTeleporting() || !cfg.Enabled.Value || !cfg.QuickPositionUpdate.Value || net == null || net.IsServer() || Portal.Timer(player) <= 2f
+            if (_sent || !player.IsTeleporting() || !cfg.Enabled.Value || !cfg.QuickPositionUpdate.Value || net == null || net.IsServer() || Portal.Timer(player) <= PortalRules.FadeGate
                 || _periodicTimer == null)
                 return;
             _sent = true;
@@ -218,7 +218,7 @@ namespace ShorterLoading
             // Setting the cooldown to 2 s hands the game the value it treats as a finished
             // cooldown.
             if (PortalRules.CooldownDone(cooldown, cfg.PortalCooldown.Value))
-                cooldown = 2f;
+                cooldown = PortalRules.GameCooldown;
         }
     }
 }

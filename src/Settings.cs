@@ -83,14 +83,14 @@ namespace ShorterLoading
                     "all there from the start (none arrived while waiting), in case the host has not " +
                     "started sending yet. The client tells the host its new position only every 2 s, so " +
                     "this cannot be shorter than 2.5 s.",
-                    new AcceptableValueRange<float>(2.5f, 8f)));
+                    new AcceptableValueRange<float>(SpawnRules.HostLearnsPosition, 8f)));
             // The range ends at 10, the game's own delay, so this setting can only shorten the
             // wait, never lengthen it.
             DeathDelay = config.Bind("2 - Spawn", "Death delay", 3f,
                 new ConfigDescription(
                     "Seconds between dying and the respawn starting; the screen fades to black over this " +
                     "time. The game uses 10; set 10 to keep the game's. Lower values only shorten it.",
-                    new AcceptableValueRange<float>(1f, 10f)));
+                    new AcceptableValueRange<float>(1f, SpawnRules.VanillaDeathDelay)));
             // A budget of 0 is allowed by the range and means the game's own pace.
             ZoneRushBudget = config.Bind("2 - Spawn", "Zone rush budget", 50f,
                 new ConfigDescription(
@@ -152,7 +152,7 @@ namespace ShorterLoading
                     "After you press Start (or join a server), the menu fades out to its 'Loading' text " +
                     "over 1.5 seconds before loading begins. Play the fade this fast instead (seconds); " +
                     "1.5 keeps the game's.",
-                    new AcceptableValueRange<float>(0.1f, 1.5f)));
+                    new AcceptableValueRange<float>(0.1f, Patch_FejdStartup_TransitionToMainScene_ShortFade.GameFade)));
             FastBiomeMap = config.Bind("4 - World loading", "Biome map on all cores", true,
                 "On every world load the game computes a map of biomes and heights (2048 x 2048 points) " +
                 "on one CPU core, which takes several seconds. Compute the same map on all cores " +
@@ -231,7 +231,7 @@ namespace ShorterLoading
                 OverlapDescription(Only("Transitions"),
                     "Seconds after a teleport before the next one is allowed (the game's is 2), e.g. to " +
                     "go straight on through the next portal.",
-                    new AcceptableValueRange<float>(0.1f, 2f)));
+                    new AcceptableValueRange<float>(0.1f, PortalRules.GameCooldown)));
             // This setting names three modules; a single one of them running is enough to make it
             // read-only.
             PortalRush = config.Bind("6 - Portals and streaming", "Portal loading rush", true,

@@ -65,9 +65,9 @@ namespace ShorterLoading
         }
 
         // Seconds added to the reading time before waking.
-        private const float ArisingSeconds = 1.6f;
+        private const float ArisingSeconds = SpawnRules.DreamFadeIn;
         // Seconds the night skip takes.
-        private const double TargetSeconds = 5.5;
+        private const double TargetSeconds = SpawnRules.MinSleep;
     }
 
     // The night skip: raise the skip rate right after the game has set it.
