@@ -5,7 +5,6 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
-using ShorterLoading;
 using UnityEngine;
 using Xunit;
 
