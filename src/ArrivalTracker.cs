@@ -287,9 +287,7 @@ namespace ShorterLoading
             }
             try
             {
-                var now = Time.realtimeSinceStartup;
-                var since = now - _start;
-                ObserveGame(point, since);
+                ObserveGame(point, Time.realtimeSinceStartup - _start);
             }
             catch (Exception e)
             {
