@@ -156,13 +156,10 @@ public class HeightmapBuilder : MonoBehaviour
         }
     }
 
-    // Whether the zone is built; unlike RequestTerrain, nothing is queued.
+    // Whether the zone is built; one that is not is queued.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsTerrainReady(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
-    {
-        lock (m_lock)
-            return m_ready.Exists(d => d.IsEqual(center, width, scale, distantLod, worldGen));
-    }
+    public bool IsTerrainReady(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen) =>
+        RequestTerrain(center, width, scale, distantLod, worldGen) != null;
 }
 
 public class ZoneSystem : MonoBehaviour

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -230,6 +232,24 @@ public class TeleportTests
     Portal(player, new Vector3(3f, 0f, 0f), exit - Vector3.forward);
     Assert.True(Host.RunUntil(() => Cached(exit), 5f));
     Assert.False(Cached(far));
+    // Without the cache the preload reaches the builder only through its ready check.
+    using (Host.Set(Host.Cfg.TerrainCache, false))
+    {
+      player = Ready();
+      exit = Exit(Land(player, 2000f));
+      Portal(player, new Vector3(3f, 0f, 0f), exit - Vector3.forward);
+      Assert.True(Host.RunUntil(() => Built(exit), 5f));
+    }
+  }
+
+  // Whether the builder holds the ground of the point's zone, read without queueing it.
+  private static bool Built(Vector3 at)
+  {
+    var builder = HeightmapBuilder.instance;
+    var center = ZoneSystem.GetZonePos(ZoneSystem.GetZone(at));
+    lock (AccessTools.FieldRefAccess<HeightmapBuilder, object>("m_lock")(builder))
+      return AccessTools.FieldRefAccess<HeightmapBuilder, List<HeightmapBuilder.HMBuildData>>("m_ready")(builder)
+          .Exists(d => d.m_center == center);
   }
 
   [Fact]
